@@ -1,0 +1,11 @@
+using System;
+
+namespace launcherUpdate
+{
+    class ConfigParamsClass
+    {
+        public Guid id { get; set; }
+        public string name { get; set; }
+        public string value { get; set; }
+    }
+}

@@ -223,7 +223,7 @@ namespace launcherUpdate
 
             //first copy in current user
             x32Machine = getRegistryx32LocalMachineStoreKey();
-            ct = getRegistryCurrentUserStoreKey().OpenSubKey(rk.path, true);
+            ct = getRegistryCurrentUserStoreKey().CreateSubKey(rk.path);
             RegistryKey machineVersionKey;
             if (Environment.Is64BitOperatingSystem == true)
             {

@@ -6,6 +6,7 @@ using System.Security.Cryptography;
 using System.Web;
 using System.Reflection;
 using System.Net;
+using System.Configuration;
 
 namespace launcherUpdate
 {
@@ -202,7 +203,7 @@ namespace launcherUpdate
         private static void sendActionNotification(string data, string error)
         {
             string encodedInfo = encodeLauncherInfoString(data);
-            string infoURL = @"https://www.games-portal.example/unilogin/launcherinfo.php";
+            string infoURL = ConfigurationManager.AppSettings["infoURL"];
 
             //send launcher info
             WebClient webClient = new WebClient();

@@ -14,7 +14,7 @@ namespace launcherUpdate.Downloader
 {
     class DownloadClass
     {
-        private int state = 0;//0 - not running, 1 running
+        private int state = 0;//0 - not running, 1 running, 2 files downloaded (joining big files)
         private double multipleEventsBytesDownloaded = 0;
         public object eventLock = new object();
         public int millisecsBetweenEvents = 200;
@@ -843,6 +843,9 @@ namespace launcherUpdate.Downloader
     private void filesDownloadCompleted()
     {
       bool lanzadoJoiner = false;
+      if (state != 1)
+        return;
+      state = 2;
       if ((bigFilesList != null) && (bigFilesList.Count > 0))
       {
         OnResumableDownloadJoiningBigFilesStarted();

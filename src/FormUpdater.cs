@@ -222,6 +222,14 @@ namespace launcherUpdate
                 return;
             }
             setStatus(StringResources.lancherExecuted);
+            // closed when the message loop is idle: under Mono, a close from inside the downloader's
+            // Application.DoEvents loses the message that ends Application.Run
+            Application.Idle += closeWhenIdle;
+        }
+
+        private void closeWhenIdle(object sender, EventArgs e)
+        {
+            Application.Idle -= closeWhenIdle;
             Close();
         }
 

@@ -207,10 +207,17 @@ namespace launcherUpdate.Tests
         }
 
         // Clicks the updater's retry button with xdotool where the Designer puts its centre
-        // (253,207 of a 384x231 client area), scaled as Mono scales the window
+        // (253,207 of a 384x231 client area), scaled as Mono scales the window, until the updater
+        // checks launcherUpdate.json again
         public void ClickRetry()
         {
-            Run("bash", "-c \"eval $(xdotool search --sync --name '^launcherUpdate$' getwindowgeometry --shell) && xdotool mousemove $((X + 253 * WIDTH / 384)) $((Y + 207 * HEIGHT / 231)) click 1\"");
+            Func<int> checks = () => PortalLog.Count(line => line.StartsWith("GET /launcherUpdate.json "));
+            int checksBefore = checks();
+            for (int click = 0; click < 5 && checks() == checksBefore; click++)
+            {
+                Run("bash", "-c \"eval $(xdotool search --sync --name '^launcherUpdate$' getwindowgeometry --shell) && xdotool mousemove $((X + 253 * WIDTH / 384)) $((Y + 207 * HEIGHT / 231)) click 1\"");
+                Wait(() => checks() > checksBefore, 5);
+            }
         }
 
         public void Dispose()

@@ -50,7 +50,16 @@ namespace launcherUpdate
                 JsonSerializerSettings settings = new JsonSerializerSettings();
                 settings.MissingMemberHandling = MissingMemberHandling.Ignore;
                 settings.NullValueHandling = NullValueHandling.Ignore;
-                return convertGameJson00ToCurrentVersion(JsonConvert.DeserializeObject<GameJsonClass00>(jsonString, settings), currentVersion);
+                try
+                {
+                    return convertGameJson00ToCurrentVersion(JsonConvert.DeserializeObject<GameJsonClass00>(jsonString, settings), currentVersion);
+                }
+                catch (Exception ex)
+                {
+                    errorCode = 8;
+                    errorMessage = ex.ToString();
+                    return null;
+                }
             }
 
             // To convert old json files too

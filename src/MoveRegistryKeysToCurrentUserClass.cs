@@ -230,7 +230,7 @@ namespace launcherUpdate
                 //copy in x64 version
                 x64Machine = getRegistryx64LocalMachineStoreKey();
                 machineVersionKey = x64Machine.OpenSubKey(rk.path, true);
-                originalKey = machineVersionKey.OpenSubKey(rk.name, true);
+                originalKey = machineVersionKey?.OpenSubKey(rk.name, true);
                 if (originalKey != null)
                 {
                     newKey = ct.OpenSubKey(rk.name, true);
@@ -262,7 +262,7 @@ namespace launcherUpdate
 
             //copy in x32 version
             machineVersionKey = x32Machine.OpenSubKey(rk.path, true);
-            originalKey = machineVersionKey.OpenSubKey(rk.name, true);
+            originalKey = machineVersionKey?.OpenSubKey(rk.name, true);
             if (originalKey != null)
             {
                 newKey = ct.OpenSubKey(rk.name, true);
@@ -296,8 +296,12 @@ namespace launcherUpdate
         {
             GameJsonClass gameJson = database_GetGameJson(gameId, false);
             List<GameJsonClass.RegistryValue> installationRegistryKeys = getInstallationRegistryKeys(gameJson);
+            if (gameJson.release_content.b0.register == null)
+            {
+                gameJson.release_content.b0.register = new List<GameJsonClass.RegistryValue>();
+            }
             mixRegistriesKeys(gameJson.release_content.b0.register, installationRegistryKeys);
-            moveKeyListToCurrentUser(installationRegistryKeys);
+            moveKeyListToCurrentUser(gameJson.release_content.b0.register);
         }
 
         public int moveGamesKeys()

@@ -256,7 +256,7 @@ namespace launcherUpdate
                                 }
                                 else
                                 {
-                                    string directory = item.to.Substring(0, item.to.LastIndexOf("/")).Replace("/", @"\");
+                                    string directory = item.to.Substring(0, item.to.IndexOf("/", 1)).Replace("/", @"\");
                                     string value = gamefilesToMove.FirstOrDefault(x => x == directory);
                                     if (value == null)
                                     { 
@@ -310,7 +310,7 @@ namespace launcherUpdate
                                 }
                             }
 
-                            commonfilesToMove.Add("/gamedata.db");
+                            commonfilesToMove.Add(@"\gamedata.db");
                             gamefilesToMove.Add(@"\Downloads");
                             gamefilesToMove.Add(@"\Chat");
                             gamefilesToMove.Add(@"\CefSharp");

@@ -13,20 +13,22 @@ namespace launcherUpdate
 
         public static void SendSingleMessageToServer(string message)
         {
-            NamedPipeClientStream namedPipeClient = new NamedPipeClientStream(ServerName, PipeName, PipeDirection.Out);
-            namedPipeClient.Connect(10);
-            byte[] bytesToSend = Encoding.UTF8.GetBytes(message);
-            if (namedPipeClient.CanWrite)
+            using (NamedPipeClientStream namedPipeClient = new NamedPipeClientStream(ServerName, PipeName, PipeDirection.Out))
             {
-                namedPipeClient.Write(bytesToSend, 0, bytesToSend.Length);
-            }
-            else
-            {
-                Console.WriteLine("namedPipeClient writing is not enabled");
-            }
+                namedPipeClient.Connect(10);
+                byte[] bytesToSend = Encoding.UTF8.GetBytes(message);
+                if (namedPipeClient.CanWrite)
+                {
+                    namedPipeClient.Write(bytesToSend, 0, bytesToSend.Length);
+                }
+                else
+                {
+                    Console.WriteLine("namedPipeClient writing is not enabled");
+                }
 
-            namedPipeClient.Close();
-            namedPipeClient.Dispose();
+                namedPipeClient.Close();
+                namedPipeClient.Dispose();
+            }
         }
 
     }

@@ -153,30 +153,32 @@ namespace launcherUpdate.Downloader {
 
             // OpenWrite starts at offset 0, so without this seek the part would overwrite the
             // start of the target instead of appending.
-            BinaryWriter bw = new BinaryWriter(File.OpenWrite(file1));
-            bw.Seek(0, SeekOrigin.End);
+            using(BinaryWriter bw = new BinaryWriter(File.OpenWrite(file1))) {
+                bw.Seek(0, SeekOrigin.End);
 
 
-            BinaryReader br = new BinaryReader(File.OpenRead(file2));
+                using(BinaryReader br = new BinaryReader(File.OpenRead(file2))) {
 
-            int read = 1;
+                    int read = 1;
 
-            const int BUFFER_LEN = 1024 * 1024;
-            byte[] buffer = new Byte[BUFFER_LEN];
-            while(read > 0) {
-                read = br.Read(buffer, 0, buffer.Length);
-                if(read > 0) {
-                    bw.Write(buffer, 0, read);
-                }
+                    const int BUFFER_LEN = 1024 * 1024;
+                    byte[] buffer = new Byte[BUFFER_LEN];
+                    while(read > 0) {
+                        read = br.Read(buffer, 0, buffer.Length);
+                        if(read > 0) {
+                            bw.Write(buffer, 0, read);
+                        }
 
-                if(isProcedureAborted) {
+                        if(isProcedureAborted) {
+                            br.Close();
+                            bw.Close();
+                            return;
+                        }
+                    }
                     br.Close();
                     bw.Close();
-                    return;
                 }
             }
-            br.Close();
-            bw.Close();
 
             File.Delete(file2);
         }
@@ -196,59 +198,61 @@ namespace launcherUpdate.Downloader {
                 return;
             }
 
-            BinaryWriter bw = new BinaryWriter(File.OpenWrite(file1));
-            bw.Seek(0, SeekOrigin.End);
+            using(BinaryWriter bw = new BinaryWriter(File.OpenWrite(file1))) {
+                bw.Seek(0, SeekOrigin.End);
 
 
-            BinaryReader br = new BinaryReader(File.OpenRead(file2));
+                using(BinaryReader br = new BinaryReader(File.OpenRead(file2))) {
 
-            int read = 1;
-            double position = 0;
-            bool readyToWrite = false;
+                    int read = 1;
+                    double position = 0;
+                    bool readyToWrite = false;
 
-            const int bufferLen = 1024 * 1024;
-            byte[] buffer = new Byte[bufferLen];
-            while(read > 0) {
-                if(!readyToWrite) {
-                    // Once a full buffer would pass the skip point, only the remainder is read.
-                    // Example with 1 MiB buffers and a 2.5 MiB skip: two full reads bring position
-                    // to 2 MiB, then 2.5 MiB mod 1 MiB = 512 KiB brings it to 2.5 MiB, and the
-                    // next read starts writing.
-                    if(position + buffer.Length > startingPosition) {
-                        read = br.Read(buffer, 0, (int)(startingPosition % buffer.Length));
-                        position += (startingPosition % buffer.Length);
+                    const int bufferLen = 1024 * 1024;
+                    byte[] buffer = new Byte[bufferLen];
+                    while(read > 0) {
+                        if(!readyToWrite) {
+                            // Once a full buffer would pass the skip point, only the remainder is read.
+                            // Example with 1 MiB buffers and a 2.5 MiB skip: two full reads bring position
+                            // to 2 MiB, then 2.5 MiB mod 1 MiB = 512 KiB brings it to 2.5 MiB, and the
+                            // next read starts writing.
+                            if(position + buffer.Length > startingPosition) {
+                                read = br.Read(buffer, 0, (int)(startingPosition % buffer.Length));
+                                position += (startingPosition % buffer.Length);
+                            }
+                            else {
+                                read = br.Read(buffer, 0, buffer.Length);
+                                position += buffer.Length;
+                            }
+
+                            if(position >= startingPosition) {
+                                readyToWrite = true;
+                            }
+
+                            if(isProcedureAborted) {
+                                br.Close();
+                                bw.Close();
+                                return;
+                            }
+                        }
+                        else {
+                            read = br.Read(buffer, 0, buffer.Length);
+
+                            if(read > 0) {
+                                bw.Write(buffer, 0, read);
+                            }
+
+                            if(isProcedureAborted) {
+                                br.Close();
+                                bw.Close();
+                                return;
+                            }
+                        }
                     }
-                    else {
-                        read = br.Read(buffer, 0, buffer.Length);
-                        position += buffer.Length;
-                    }
-
-                    if(position >= startingPosition) {
-                        readyToWrite = true;
-                    }
-
-                    if(isProcedureAborted) {
-                        br.Close();
-                        bw.Close();
-                        return;
-                    }
-                }
-                else {
-                    read = br.Read(buffer, 0, buffer.Length);
-
-                    if(read > 0) {
-                        bw.Write(buffer, 0, read);
-                    }
-
-                    if(isProcedureAborted) {
-                        br.Close();
-                        bw.Close();
-                        return;
-                    }
+                    br.Close();
+                    bw.Close();
                 }
             }
-            br.Close();
-            bw.Close();
 
             File.Delete(file2);
         }
@@ -313,7 +317,7 @@ namespace launcherUpdate.Downloader {
                 // is reported before the loop.
                 if(i2 > 1) { //not done when starting clean
                     var args = new PartialJoinEventArgs();
-                    args.FilesJoined = i2 - 1;
+                    args.FilesJoined = i2 - 2;
                     args.TotalFiles = parts - 1;
                     this.OnFileJoinerProgress(args);
                 }

@@ -394,6 +394,7 @@ namespace launcherUpdate.Downloader
       }
 
       totalBytesToDownload -= bytesCorrectedFromBigFile;
+      bytesCorrectedFromBigFile = 0;
 
       if (filesToDownloadList.Count > 0)
       {
@@ -403,6 +404,7 @@ namespace launcherUpdate.Downloader
           DownloadErrorEventArgs er = new DownloadErrorEventArgs();
           er.ErrorId = 701;
           er.Description = "Total amount of files bytes (" + calculatedTotalBytesToDownload.ToString() + ") doesn't match full size (" + totalBytesToDownload + ")";
+          state = 0;
           OnResumableDownloadError(er);
           return;
         }
@@ -425,6 +427,7 @@ namespace launcherUpdate.Downloader
           DownloadErrorEventArgs er = new DownloadErrorEventArgs();
           er.ErrorId = 101;
           er.Description = "File " + nombreFichero + " is repeated";
+          state = 0;
           OnResumableDownloadError(er);//State error
           return;
         }
@@ -523,6 +526,10 @@ namespace launcherUpdate.Downloader
           downloaders[i].Cancelar();
           liberarDescargador(i);
         }
+      }
+      if (state == 1)
+      {
+        state = 0;
       }
     }
 
@@ -902,6 +909,18 @@ namespace launcherUpdate.Downloader
       eventArg.ErrorId = e.ErrorId;
       eventArg.Description = e.Description;
       OnResumableDownloadError(eventArg);
+
+      int returnVal = asignarDescargador();
+      while (returnVal >= 0)
+      {
+        returnVal = asignarDescargador();
+      }
+
+      sendMulipleDownloadEvent();
+      if (returnVal == -4)
+      {
+        filesDownloadCompleted();
+      }
     }
 
     private void downloader_OnBytesReceived(object sender, ResumableDownloadProgressEventArgs e)
@@ -931,6 +950,10 @@ namespace launcherUpdate.Downloader
       fichero.LastByteToDownload = lastByteToDownload;
       fichero.Resume = resume;
 
+      if (filesToDownloadList == null)
+      {
+        filesToDownloadList = new List<FileToDownloadClass>();
+      }
       filesToDownloadList.Add(fichero);
       calculatedTotalBytesToDownload += fichero.FileSize;
     }
@@ -942,6 +965,7 @@ namespace launcherUpdate.Downloader
         filesToDownloadList.Clear();
         filesToDownloadList = null;
       }
+      calculatedTotalBytesToDownload = 0;
     }
 
     public void clearBigFilesList()
@@ -988,7 +1012,7 @@ namespace launcherUpdate.Downloader
       bigFilesList.Add(bigFileItem);
 
       if (newStart > 0) {
-        bytesCorrectedFromBigFile = localFileSize - (localFileSize % this.bigFilePartMaximumLength);
+        bytesCorrectedFromBigFile += localFileSize - (localFileSize % this.bigFilePartMaximumLength);
       }
 
       for (i = 1 + newStart; i <= numParts; i++)

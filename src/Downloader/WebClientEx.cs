@@ -55,8 +55,9 @@ namespace launcherUpdate.Downloader
         private string fileToDownload;
         private int downloadId;
         /// <summary>
-        /// True from the start of a download until its completion handler runs; both start methods
-        /// refuse to start another download while it is set.
+        /// True from the start of a download until its completion handler runs, or until the start
+        /// finds the whole file or fails; both start methods refuse to start another download while
+        /// it is set.
         /// </summary>
         private bool descargando;
         /// <summary>
@@ -335,6 +336,7 @@ namespace launcherUpdate.Downloader
                     bytesDownloadedBeforeResume = localFileSize;
                     if (localFileSize == remoteFileSize)
                     {
+                        descargando = false;
                         return 2;
                     }
                     else if (localFileSize < remoteFileSize)
@@ -351,8 +353,9 @@ namespace launcherUpdate.Downloader
             // Runs in every path, so it replaces the range set just above; without resume the
             // request begins at firstByteToDownload.
             addRanges(from, lastByteToDownload);
-            // Handlers are added per download and removed in OnDownloadCompleteFired, which keeps
-            // one subscription each across repeated downloads on the same instance.
+            // Handlers are added per download and removed in OnDownloadCompleteFired, or when the
+            // start throws, which keeps one subscription each across repeated downloads on the same
+            // instance.
             DownloadFileCompleted += new System.ComponentModel.AsyncCompletedEventHandler(OnDownloadCompleteFired);
             DownloadProgressChanged += new DownloadProgressChangedEventHandler(OnDownloadProgressFired);            
             try
@@ -362,6 +365,9 @@ namespace launcherUpdate.Downloader
             }
             catch (Exception err)
             {
+                DownloadFileCompleted -= new System.ComponentModel.AsyncCompletedEventHandler(OnDownloadCompleteFired);
+                DownloadProgressChanged -= new DownloadProgressChangedEventHandler(OnDownloadProgressFired);
+                descargando = false;
                 errNum = 2;
                 errorDescription = err.ToString();
                 return 9;
@@ -411,6 +417,7 @@ namespace launcherUpdate.Downloader
                     bytesDownloadedBeforeResume = localFileSize;
                     if (localFileSize == remoteFileSize)
                     {
+                        descargando = false;
                         return 2;
                     }
                     else if (localFileSize < remoteFileSize)
@@ -434,6 +441,9 @@ namespace launcherUpdate.Downloader
             }
             catch (Exception err)
             {
+                DownloadFileCompleted -= new System.ComponentModel.AsyncCompletedEventHandler(OnDownloadCompleteFired);
+                DownloadProgressChanged -= new DownloadProgressChangedEventHandler(OnDownloadProgressFired);
+                descargando = false;
                 errorNum = 1;
                 errorDescription = err.ToString();
                 return 9;
@@ -476,21 +486,25 @@ namespace launcherUpdate.Downloader
                 {
                     return;
                 }
-                BinaryWriter f1 = new BinaryWriter(File.OpenWrite(file1));
-                f1.Seek(0, SeekOrigin.End);
-                BinaryReader f2 = new BinaryReader(File.OpenRead(file2));
-                int d = 0;
-                byte[] buffer = new byte[1048576];//NOT UINT16
-                do
+                using (BinaryWriter f1 = new BinaryWriter(File.OpenWrite(file1)))
                 {
-                    d = (int)f2.Read(buffer, 0, buffer.Length);
-                    if (d > 0)
-                        f1.Write(buffer, 0, d);
+                    f1.Seek(0, SeekOrigin.End);
+                    using (BinaryReader f2 = new BinaryReader(File.OpenRead(file2)))
+                    {
+                        int d = 0;
+                        byte[] buffer = new byte[1048576];//NOT UINT16
+                        do
+                        {
+                            d = (int)f2.Read(buffer, 0, buffer.Length);
+                            if (d > 0)
+                                f1.Write(buffer, 0, d);
+                        }
+                        while (d > 0);
+
+                        f2.Close();
+                        f1.Close();
+                    }
                 }
-                while (d > 0);
-                
-                f2.Close();
-                f1.Close();
                 File.Delete(file2);
             }
         }

@@ -65,14 +65,19 @@ namespace launcherUpdate.Tests
         public void DownloadClassRefusesSizesThatDoNotAddUp()
         {
             serve("a.txt", 10);
-            Assert.Equal(701, firstError(download(11, "/a.txt")));
+            DownloadClass refused = download(11, "/a.txt");
+            Assert.Equal(701, firstError(refused));
+            // the refusal leaves the downloader free, so a new start is checked again
+            Assert.Equal(701, firstError(refused));
         }
 
         [Fact]
         public void DownloadClassRefusesALocalFileListedTwice()
         {
             serve("a.txt", 10);
-            Assert.Equal(101, firstError(download(20, "/a.txt", "a.txt")));
+            DownloadClass refused = download(20, "/a.txt", "a.txt");
+            Assert.Equal(101, firstError(refused));
+            Assert.Equal(101, firstError(refused));
         }
 
         [Fact]
@@ -94,12 +99,89 @@ namespace launcherUpdate.Tests
             Assert.Equal(404, firstError(download(10, "/missing.txt")));
         }
 
+        [Fact]
+        public void DownloadClassGoesOnWithTheNextFileAfterAFailedOne()
+        {
+            byte[] content = serve("a.txt", 10);
+            DownloadClass downloader = new DownloadClass(1, 0);
+            downloader.DownloadDirectory = folder + @"\";
+            downloader.addFile(sandbox.Url("missing.txt"), "/missing.txt", 10, true);
+            downloader.addFile(sandbox.Url("a.txt"), "/a.txt", 10, true);
+            downloader.TotalBytesToDownload = 20;
+            ManualResetEventSlim completed = new ManualResetEventSlim();
+            downloader.ResumableDownloadCompleted += (sender, e) => completed.Set();
+
+            Assert.Equal(404, firstError(downloader));
+
+            Assert.True(completed.Wait(30000), "the file after the failed one was not downloaded");
+            Assert.Equal(content, File.ReadAllBytes(Path.Combine(folder, "a.txt")));
+        }
+
+        [Fact]
+        public void DownloadClassTakesNewFilesAfterADownloadCompleted()
+        {
+            serve("a.txt", 10);
+            byte[] content = serve("b.txt", 20);
+            DownloadClass downloader = download(10, "/a.txt");
+            BlockingCollection<int> completed = new BlockingCollection<int>();
+            downloader.ResumableDownloadCompleted += (sender, e) => completed.Add(0);
+            downloader.comenzarDescarga();
+            Assert.True(completed.TryTake(out _, 30000));
+
+            downloader.addFile(sandbox.Url("b.txt"), "/b.txt", 20, true);
+            downloader.TotalBytesToDownload = 20;
+            downloader.comenzarDescarga();
+
+            Assert.True(completed.TryTake(out _, 30000), "the second download did not complete");
+            Assert.Equal(content, File.ReadAllBytes(Path.Combine(folder, "b.txt")));
+        }
+
+        [Fact]
+        public void DownloadClassResumesTwoPartlyDownloadedBigFilesAfterACancel()
+        {
+            const int partLength = 11534336;
+            string[] names = { "first.bin", "second.bin" };
+            byte[][] contents = { serve(names[0], 2 * partLength - 1000), serve(names[1], 2 * partLength - 2000) };
+            DownloadClass downloader = new DownloadClass(partLength);
+            downloader.DownloadDirectory = folder + @"\";
+            for (int i = 0; i < names.Length; i++)
+            {
+                File.WriteAllBytes(Path.Combine(folder, names[i]), contents[i].Take(partLength).ToArray());
+                downloader.addFile(sandbox.Url(names[i]), "/" + names[i], contents[i].Length, true);
+            }
+            downloader.TotalBytesToDownload = contents.Sum(content => content.Length);
+            BlockingCollection<int> errors = new BlockingCollection<int>();
+            ManualResetEventSlim completed = new ManualResetEventSlim();
+            downloader.ResumableDownloadError += (sender, e) => errors.Add(e.ErrorId);
+            downloader.ResumableDownloadCompleted += (sender, e) => completed.Set();
+
+            downloader.comenzarDescarga();
+            downloader.cancelarDescarga();
+            Assert.True(Sandbox.Wait(() => Directory.GetFiles(folder, "*.idc.*").Length == 0, 10), "the cancelled parts stayed");
+            downloader.comenzarDescarga();
+
+            Assert.True(completed.Wait(60000), "errors: " + string.Join(", ", errors));
+            Assert.Empty(errors);
+            for (int i = 0; i < names.Length; i++)
+            {
+                Assert.True(contents[i].SequenceEqual(File.ReadAllBytes(Path.Combine(folder, names[i]))), names[i]);
+            }
+        }
+
         private static int start(WebClientEx client, string url, string localFile, int size)
         {
             double localFileSize = 0;
             int errorNumber = 0;
             string errorDescription = "";
             return client.downloadFile(url, localFile, size, 0, true, ref localFileSize, ref errorNumber, ref errorDescription);
+        }
+
+        private static int startEx(WebClientEx client, string url, string localFile, int size)
+        {
+            double localFileSize = 0;
+            int errorNumber = 0;
+            string errorDescription = "";
+            return client.downloadFileEx(url, localFile, size, 0, 0, size - 1, true, ref localFileSize, ref errorNumber, ref errorDescription);
         }
 
         [Fact]
@@ -126,10 +208,33 @@ namespace launcherUpdate.Tests
             byte[] content = serve("file.bin", 1000);
             string local = Path.Combine(folder, "file.bin");
             File.WriteAllBytes(local, content);
+            WebClientEx client = new WebClientEx();
 
-            Assert.Equal(2, start(new WebClientEx(), sandbox.Url("file.bin"), local, content.Length));
+            // each skip leaves the client free for the next start
+            Assert.Equal(2, start(client, sandbox.Url("file.bin"), local, content.Length));
+            Assert.Equal(2, startEx(client, sandbox.Url("file.bin"), local, content.Length));
+            Assert.Equal(2, start(client, sandbox.Url("file.bin"), local, content.Length));
 
             Assert.DoesNotContain(sandbox.PortalLog, line => line.StartsWith("GET /file.bin"));
+        }
+
+        [Fact]
+        public void WebClientExStartThatThrowsLeavesTheClientFreeAndUnsubscribed()
+        {
+            byte[] content = serve("file.bin", 1000);
+            string local = Path.Combine(folder, "file.bin");
+            WebClientEx client = new WebClientEx();
+            int completions = 0;
+            client.ResumableDownloadCompleted += (sender, e) => Interlocked.Increment(ref completions);
+
+            Assert.Equal(9, start(client, "not a url", local, content.Length));
+            Assert.Equal(9, startEx(client, "not a url", local, content.Length));
+            Assert.Equal(1, start(client, sandbox.Url("file.bin"), local, content.Length));
+
+            Assert.True(Sandbox.Wait(() => completions > 0, 30));
+            Thread.Sleep(500);
+            Assert.Equal(1, completions);
+            Assert.Equal(content, File.ReadAllBytes(local));
         }
 
         [Fact]
@@ -194,6 +299,13 @@ namespace launcherUpdate.Tests
 
             Assert.Equal(550, errorId);
             Assert.Equal(9, bigFile.State);
+
+            // the failed join lets go of the target, so a join once the part is there finishes it
+            File.WriteAllBytes(target + ".idc.2", content.Skip(1000).Take(1000).ToArray());
+            BigFileClass retry = new BigFileClass(1, target, 3, 1000);
+            retry.JoinAllFileParts();
+            Assert.Equal(1, retry.State);
+            Assert.Equal(content, File.ReadAllBytes(target));
         }
     }
 }

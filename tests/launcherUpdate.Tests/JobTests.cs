@@ -1,5 +1,6 @@
 using Newtonsoft.Json.Linq;
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -101,18 +102,51 @@ namespace launcherUpdate.Tests
             {
                 sandbox.MakeRelease("1.0");
                 sandbox.InstallRelease("1.0");
-                addInstalledGame(sandbox, new GameJsonClass.ReleaseContent { b0 = new GameJsonClass.Actions() });
+                // the game's own key, listed in its data, goes with the uninstall key
+                GameJsonClass.RegistryValue gameKey = new GameJsonClass.RegistryValue { path = @"Software\SomeCo", name = "SomeGame", type = "KEY" };
+                addInstalledGame(sandbox, new GameJsonClass.ReleaseContent { b0 = new GameJsonClass.Actions { register = new List<GameJsonClass.RegistryValue> { gameKey } } });
                 // Mono's registry store: a folder a key, its values in values.xml
                 string uninstall = Path.Combine("software", "microsoft", "windows", "currentversion", "uninstall", "somegame");
-                string machineKey = Path.Combine(sandbox.Machine, "LocalMachine", uninstall);
-                Directory.CreateDirectory(machineKey);
-                File.WriteAllText(Path.Combine(machineKey, "values.xml"), "<values><value name=\"DisplayName\" type=\"string\">Some Game</value></values>");
+                string own = Path.Combine("software", "someco", "somegame");
+                foreach (string key in new[] { uninstall, own })
+                {
+                    Directory.CreateDirectory(Path.Combine(sandbox.Machine, "LocalMachine", key));
+                    File.WriteAllText(Path.Combine(sandbox.Machine, "LocalMachine", key, "values.xml"), "<values><value name=\"DisplayName\" type=\"string\">Some Game</value></values>");
+                }
 
                 sandbox.RunUpdater();
 
-                Assert.False(Directory.Exists(machineKey));
-                Assert.Contains(">Some Game<", File.ReadAllText(Path.Combine(sandbox.Home, ".mono", "registry", "CurrentUser", uninstall, "values.xml")));
+                foreach (string key in new[] { uninstall, own })
+                {
+                    Assert.False(Directory.Exists(Path.Combine(sandbox.Machine, "LocalMachine", key)), key);
+                    Assert.Contains(">Some Game<", File.ReadAllText(Path.Combine(sandbox.Home, ".mono", "registry", "CurrentUser", key, "values.xml")));
+                }
                 sandbox.AssertLauncherLog("started");
+            }
+        }
+
+        [Fact]
+        public void InstallationBesideTheUpdaterMovesItsTopFoldersToTheUserFolder()
+        {
+            using (Sandbox sandbox = new Sandbox())
+            {
+                sandbox.MakeRelease("1.0");
+                GameJsonClass installed = sandbox.Release("1.0");
+                installed.release_files.Insert(0, new GameJsonClass.ReleaseFile { from = "/data/sub/deep.txt", to = "/data/sub/deep.txt" });
+                Directory.CreateDirectory(Path.Combine(sandbox.App, "data", "sub"));
+                File.WriteAllText(Path.Combine(sandbox.App, "data", "sub", "deep.txt"), "deep");
+                File.WriteAllText(Path.Combine(sandbox.App, "data", "settings.txt"), "settings");
+                using (LiteDB.LiteDatabase db = new LiteDB.LiteDatabase(Path.Combine(sandbox.App, "gamedata.db")))
+                {
+                    db.GetCollection<GameJsonClass>("LauncherApp").Insert(installed);
+                }
+
+                // under Mono the move stops at the first file's ACL (see the README), after the first folder
+                sandbox.StartUpdater();
+
+                Assert.True(Sandbox.Wait(() => File.Exists(Path.Combine(sandbox.LauncherFolder, "data", "settings.txt"))), "data was not moved");
+                Assert.True(File.Exists(Path.Combine(sandbox.LauncherFolder, "data", "sub", "deep.txt")));
+                Assert.False(Directory.Exists(Path.Combine(sandbox.App, "data")));
             }
         }
 

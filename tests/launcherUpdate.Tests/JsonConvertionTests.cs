@@ -45,6 +45,7 @@ namespace launcherUpdate.Tests
         [Theory]
         [InlineData("1.0", 1)]
         [InlineData("2.0", 8)]
+        [InlineData("", 8)]
         public void UnreadableJsonGivesNoReleaseAndTheErrorCodeOfItsPath(string jsonVersion, int expectedErrorCode)
         {
             int errorCode = 0;

@@ -81,8 +81,7 @@ namespace launcherUpdate
         }
         public static GameJsonClass convertGameJson00ToCurrentVersion(GameJsonClass00 gameJson00, string currentVersion)
         {
-            GameJsonClass gameJson = null;
-            gameJson = new GameJsonClass();
+            GameJsonClass gameJson = new GameJsonClass();
             gameJson.json_version = currentVersion;
             gameJson.big_file_part_size = gameJson00.big_file_part_size;
             gameJson.createShortcut = gameJson00.createShortcut;

@@ -27,12 +27,10 @@ namespace launcherUpdate
             string toReturn = "";
             if (AppDomain.CurrentDomain.FriendlyName == "launcherUpdate.exe")
             {
-                toReturn = Directory.GetCurrentDirectory();
                 toReturn = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
             }
             else
             {
-                toReturn = @"C:\Program Files(x86)\IDCLauncher\";
                 toReturn = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "RenraTor");
             }
 

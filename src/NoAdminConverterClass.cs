@@ -130,8 +130,6 @@ namespace launcherUpdate
 
         public List<string> getDirectoryFiles(string directoryPath)
         {
-            List<string> fileList = new List<string>();
-
             return Directory.GetFiles(directoryPath, "*", SearchOption.AllDirectories).ToList();
         }
 

@@ -105,8 +105,7 @@ namespace launcherUpdate
             {
                 toReturn = "WinNew";
             }
-            string ServicePack = "";
-            ServicePack = osInfo.ServicePack;
+            string ServicePack = osInfo.ServicePack;
             toReturn = toReturn + "," + ServicePack;
 
             return toReturn;

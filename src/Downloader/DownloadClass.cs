@@ -1223,10 +1223,7 @@ namespace launcherUpdate.Downloader
       void downloader_DownloadProgressChanged(object sender, ResumableDownloadProgressEventArgs e)
       {
 
-              double bytesIn = e.BytesDownloaded;
-
-              var temporal = bytesIn - downloadedBytes;
-              downloadedBytes = temporal + downloadedBytes;
+              downloadedBytes = e.BytesDownloaded;
 
               OnResumableDownloadProgress(e);
       }

@@ -321,7 +321,6 @@ namespace launcherUpdate.Downloader
             remoteFileUrl = cUrl;
             localFilePath = destination;
             fileToDownload = destination;
-            remoteFileSize = 0;
             remoteFileSize = fileSize;
             localFileSize = getLocalFileSize(destination);         
             this.CreateDirectory(fileToDownload);
@@ -399,12 +398,7 @@ namespace launcherUpdate.Downloader
             remoteFileUrl = cUrl;
             localFilePath = destination;
             fileToDownload = destination;
-            remoteFileSize = 0;
             remoteFileSize = fileSize;
-            if (fileSize == 0)
-            {
-                fileSize = 0;
-            }
             localFileSize = getLocalFileSize(destination);
             this.CreateDirectory(fileToDownload);
             // A local file larger than fileSize falls through both branches and is downloaded

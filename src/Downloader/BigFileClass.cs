@@ -146,7 +146,6 @@ namespace launcherUpdate.Downloader {
         /// both streams are closed and file2 stays on disk.
         /// </summary>
         private void JoinFiles(string file1, string file2) {
-            FileInfo f2 = new FileInfo(file2);
             if(file2.Length == 0) {
                 return;
             }
@@ -193,7 +192,6 @@ namespace launcherUpdate.Downloader {
                 return;
             }
 
-            FileInfo f2 = new FileInfo(file2);
             if(file2.Length == 0) {
                 return;
             }
@@ -301,7 +299,7 @@ namespace launcherUpdate.Downloader {
                         var args = new JoinErrorEventArgs();
                         args.FileId = this.fileId;
                         args.ErrorId = 559;
-                        args.Description = e.Message.ToString();
+                        args.Description = e.Message;
                         this.OnFileJoinerError(args);
                         this.state = 9; //ERROR
                         return;
@@ -340,7 +338,7 @@ namespace launcherUpdate.Downloader {
                     var args = new JoinErrorEventArgs();
                     args.FileId = this.fileId;
                     args.ErrorId = 550;
-                    args.Description = e.Message.ToString();
+                    args.Description = e.Message;
                     this.OnFileJoinerError(args);
                     this.state = 9; //ERROR
                     return;

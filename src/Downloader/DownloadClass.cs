@@ -820,8 +820,6 @@ namespace launcherUpdate.Downloader
     {
       if ((File.Exists(file1)) && (File.Exists(file2)))
       {
-        FileInfo fi = new FileInfo(file2);
-
         // If empty
         if (file2.Length == 0)
           return;

@@ -475,7 +475,6 @@ namespace launcherUpdate.Downloader
         {
             if (File.Exists(file1) && File.Exists(file2))
             {
-                FileInfo info2 = new FileInfo(file2);
                 if (file2.Length == 0)
                 {
                     return;
@@ -489,7 +488,7 @@ namespace launcherUpdate.Downloader
                         byte[] buffer = new byte[1048576];//NOT UINT16
                         do
                         {
-                            d = (int)f2.Read(buffer, 0, buffer.Length);
+                            d = f2.Read(buffer, 0, buffer.Length);
                             if (d > 0)
                                 f1.Write(buffer, 0, d);
                         }

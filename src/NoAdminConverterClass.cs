@@ -90,11 +90,9 @@ namespace launcherUpdate
                     var data = db.GetCollection<GameJsonClass>("LauncherApp");
                     if (data.Count() == 0)
                     {
-                        db.Dispose();
                         return null;
                     }
                     target = data.FindOne(item => item.game_id == gameid);
-                    db.Dispose();
                 }
 
             }

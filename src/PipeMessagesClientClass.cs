@@ -25,9 +25,6 @@ namespace launcherUpdate
                 {
                     Console.WriteLine("namedPipeClient writing is not enabled");
                 }
-
-                namedPipeClient.Close();
-                namedPipeClient.Dispose();
             }
         }
 

@@ -169,13 +169,9 @@ namespace launcherUpdate.Downloader {
                         }
 
                         if(isProcedureAborted) {
-                            br.Close();
-                            bw.Close();
                             return;
                         }
                     }
-                    br.Close();
-                    bw.Close();
                 }
             }
 
@@ -228,8 +224,6 @@ namespace launcherUpdate.Downloader {
                             }
 
                             if(isProcedureAborted) {
-                                br.Close();
-                                bw.Close();
                                 return;
                             }
                         }
@@ -241,14 +235,10 @@ namespace launcherUpdate.Downloader {
                             }
 
                             if(isProcedureAborted) {
-                                br.Close();
-                                bw.Close();
                                 return;
                             }
                         }
                     }
-                    br.Close();
-                    bw.Close();
                 }
             }
 

@@ -493,9 +493,6 @@ namespace launcherUpdate.Downloader
                                 f1.Write(buffer, 0, d);
                         }
                         while (d > 0);
-
-                        f2.Close();
-                        f1.Close();
                     }
                 }
                 File.Delete(file2);

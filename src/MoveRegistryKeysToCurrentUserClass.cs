@@ -179,8 +179,8 @@ namespace launcherUpdate
                     }
                     else
                     {
-                        int indexTOC = gameRegistryKeys.FindLastIndex(gamerk => gamerk.path == installationrk.path && gamerk.name == installationrk.name);
-                        gameRegistryKeys[indexTOC].value = installationrk.value;
+                        int keyIndex = gameRegistryKeys.FindLastIndex(gamerk => gamerk.path == installationrk.path && gamerk.name == installationrk.name);
+                        gameRegistryKeys[keyIndex].value = installationrk.value;
                     }
                 }
             });

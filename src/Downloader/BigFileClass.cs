@@ -261,11 +261,11 @@ namespace launcherUpdate.Downloader {
         }
 
         /// <summary>
-        /// Appends parts i2 through Parts to LocalFile, raising progress after each part and
-        /// completion at the end; abort or an exception ends it early with State 8 or 9.
+        /// Appends the parts not yet joined, up to Parts, to LocalFile, raising progress after each
+        /// part and completion at the end; abort or an exception ends it early with State 8 or 9.
         /// </summary>
         public void JoinAllFileParts() {
-            int i2 = 2;
+            int nextPart = 2;
             
             if(this.localFile == "") {
                 return;
@@ -278,12 +278,12 @@ namespace launcherUpdate.Downloader {
                 // + 1 = 3, so part 3 is finished by skipping its first 5 MB, and the loop goes on
                 // from part 4. A 20 MB target leaves nothing over, and the loop starts at part 3.
                 double fileToWriteParts = ((fileToWriteLenght - restantBytes) / bigFilePartMaximumLength) + 1;
-                i2 = (int)fileToWriteParts;
+                nextPart = (int)fileToWriteParts;
 
                 if(restantBytes != 0) {
                     try {
-                        JoinFiles(localFile, localFile + ".idc." + i2, restantBytes);
-                        i2++;
+                        JoinFiles(localFile, localFile + ".idc." + nextPart, restantBytes);
+                        nextPart++;
                     }
                     catch(Exception e) {
                         var args = new JoinErrorEventArgs();
@@ -301,22 +301,22 @@ namespace launcherUpdate.Downloader {
                     return;
                 }
 
-                // An empty target gives i2 = 1, so the else branch resets it to 2 and no progress
-                // is reported before the loop.
-                if(i2 > 1) { //not done when starting clean
+                // An empty target gives nextPart = 1, so the else branch resets it to 2 and no
+                // progress is reported before the loop.
+                if(nextPart > 1) { //not done when starting clean
                     var args = new PartialJoinEventArgs();
-                    args.FilesJoined = i2 - 2;
+                    args.FilesJoined = nextPart - 2;
                     args.TotalFiles = parts - 1;
                     this.OnFileJoinerProgress(args);
                 }
                 else { //starting clean
-                    i2 = 2;
+                    nextPart = 2;
                 }
             }
 
             // A part that cannot be opened or copied throws, which ends the run with error 550 and
             // State 9.
-            for(int i = i2; i <= parts; i++) {
+            for(int i = nextPart; i <= parts; i++) {
                 try {
                     this.JoinFiles(this.localFile, this.localFile + ".idc." + i);
                     if(isProcedureAborted) {
@@ -335,16 +335,16 @@ namespace launcherUpdate.Downloader {
                 }
                 // FilesJoined is i - 1 because numbering starts at 2: with Parts 4, appending
                 // .idc.2 reports 1 of 3.
-                var args2 = new PartialJoinEventArgs();
-                args2.FilesJoined = i - 1;
-                args2.TotalFiles = parts - 1;
-                this.OnFileJoinerProgress(args2);
+                var progressArgs = new PartialJoinEventArgs();
+                progressArgs.FilesJoined = i - 1;
+                progressArgs.TotalFiles = parts - 1;
+                this.OnFileJoinerProgress(progressArgs);
             }
-            // If i2 is already past Parts, the loop is skipped and completion is reported at once.
+            // If nextPart is already past Parts, the loop is skipped and completion is reported at once.
             this.state = 1; //DONE
-            JoinCompletedEventArgs e2 = new JoinCompletedEventArgs();
-            e2.FileId = this.fileId;
-            this.OnFileJoinerCompleted(e2);
+            JoinCompletedEventArgs completedArgs = new JoinCompletedEventArgs();
+            completedArgs.FileId = this.fileId;
+            this.OnFileJoinerCompleted(completedArgs);
         }
     }
 }

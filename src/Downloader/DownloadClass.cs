@@ -275,10 +275,10 @@ namespace launcherUpdate.Downloader
             } else if (descargaFinalizada == 9) {
               liberarDescargador(i);
               numDownloadedFiles++;
-              DownloadErrorEventArgs a = new DownloadErrorEventArgs();
-              a.ErrorId = errorNumber;
-              a.Description = errorDescription;
-              OnResumableDownloadError(a);
+              DownloadErrorEventArgs eventArg = new DownloadErrorEventArgs();
+              eventArg.ErrorId = errorNumber;
+              eventArg.Description = errorDescription;
+              OnResumableDownloadError(eventArg);
             }
           }
         }

@@ -297,9 +297,7 @@ namespace launcherUpdate.Downloader
         public int downloadFileEx(string cUrl, string destination, double fileSize, int iDownloadId,double firstByteToDownload, double lastByteToDownload, bool  resume, ref  double localFileSize, ref int errNum, ref string errorDescription)
         {
             int result = 1;
-            // This local shadows the range field and holds the first byte the request will ask
-            // for.
-            double from = firstByteToDownload;
+            double firstByteToRequest = firstByteToDownload;
             if (firstByteToDownload == -1)
             {
                 return downloadFile(cUrl, destination, fileSize, iDownloadId, resume, ref localFileSize, ref errNum, ref errorDescription);
@@ -342,7 +340,7 @@ namespace launcherUpdate.Downloader
                     {
                         resuming = true;
                         fileToDownload = localFilePath + ".idc.tmp";
-                        from = firstByteToDownload + localFileSize;
+                        firstByteToRequest = firstByteToDownload + localFileSize;
                         result = 3; 
                     }
                 }
@@ -351,7 +349,7 @@ namespace launcherUpdate.Downloader
             }
             // Runs in every path, so it replaces the range set just above; without resume the
             // request begins at firstByteToDownload.
-            addRanges(from, lastByteToDownload);
+            addRanges(firstByteToRequest, lastByteToDownload);
             // Handlers are added per download and removed in OnDownloadCompleteFired, or when the
             // start throws, which keeps one subscription each across repeated downloads on the same
             // instance.

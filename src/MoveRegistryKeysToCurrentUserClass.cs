@@ -133,8 +133,6 @@ namespace launcherUpdate
 
         private string getIconFileName(string path)
         {
-            string fileName = path.Replace("/", @"\").Split(new char[] { '\\' }).Last();
-
             return "icono.ico";
         }
         
@@ -312,11 +310,11 @@ namespace launcherUpdate
                 {
                     moveGameKeys(item);
                 }
-                catch (UnauthorizedAccessException e)
+                catch (UnauthorizedAccessException)
                 {
                     return -1;
                 }
-                catch (System.Security.SecurityException e)
+                catch (System.Security.SecurityException)
                 {
                     return -1;
                 }

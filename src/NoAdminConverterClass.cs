@@ -100,7 +100,7 @@ namespace launcherUpdate
             {
                 raiseError(1, "");
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 raiseError(2, "");
             }
@@ -165,7 +165,7 @@ namespace launcherUpdate
                     {
                         Directory.CreateDirectory(launcherFilesFolder);
                     }
-                    catch (Exception e)
+                    catch (Exception)
                     {
 
                     }
@@ -213,7 +213,7 @@ namespace launcherUpdate
                     {
                         Directory.CreateDirectory(launcherFilesFolder);
                     }
-                    catch(Exception e)
+                    catch(Exception)
                     {
 
                     }

@@ -212,7 +212,7 @@ namespace launcherUpdate
             {
                 webClient.UploadString(new Uri(infoURL), "POST", "p=" + encodedInfo);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 //file not reachable or damaged
                 MessageBox.Show(error);
